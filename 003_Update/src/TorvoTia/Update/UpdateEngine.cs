@@ -66,7 +66,7 @@ public sealed class UpdateEngine : IDisposable
             using var response = await _http.GetAsync(source, HttpCompletionOption.ResponseHeadersRead, ct);
             response.EnsureSuccessStatusCode();
             if (response.Content.Headers.ContentLength is > 1024 * 1024) throw new InvalidDataException("Manifest is too large");
-            await using var stream = await response.Content.ReadAsStreamAsync(ct);
+            using var stream = await response.Content.ReadAsStreamAsync(ct);
             using var ms = new MemoryStream();
             var chunk = new byte[32 * 1024];
             int n;
@@ -179,19 +179,19 @@ public sealed class UpdateEngine : IDisposable
         var temp = cached + "." + Guid.NewGuid().ToString("N") + ".partial";
         try
         {
-            await using (var output = new FileStream(temp, FileMode.CreateNew, FileAccess.Write, FileShare.None, bufferSize: 1024 * 1024, FileOptions.Asynchronous | FileOptions.SequentialScan))
+            using (var output = new FileStream(temp, FileMode.CreateNew, FileAccess.Write, FileShare.None, bufferSize: 1024 * 1024, FileOptions.Asynchronous | FileOptions.SequentialScan))
             {
                 if (IsHttps(_activeManifest))
                 {
                     using var response = await _http.GetAsync(source, HttpCompletionOption.ResponseHeadersRead, ct);
                     response.EnsureSuccessStatusCode();
                     if (response.Content.Headers.ContentLength is { } length && length > release.Size) throw new InvalidDataException("Package length exceeds signed size");
-                    await using var input = await response.Content.ReadAsStreamAsync(ct);
+                    using var input = await response.Content.ReadAsStreamAsync(ct);
                     await CopyLimitedAsync(input, output, release.Size, ct);
                 }
                 else
                 {
-                    await using var input = new FileStream(source, FileMode.Open, FileAccess.Read, FileShare.Read, bufferSize: 1024 * 1024, FileOptions.Asynchronous | FileOptions.SequentialScan);
+                    using var input = new FileStream(source, FileMode.Open, FileAccess.Read, FileShare.Read, bufferSize: 1024 * 1024, FileOptions.Asynchronous | FileOptions.SequentialScan);
                     await CopyLimitedAsync(input, output, release.Size, ct);
                 }
             }
@@ -221,7 +221,7 @@ public sealed class UpdateEngine : IDisposable
         // The length check comes first, so a file of the wrong size is rejected without being
         // hashed.
         if (!File.Exists(file) || new FileInfo(file).Length != release.Size) return false;
-        await using var stream = new FileStream(file, FileMode.Open, FileAccess.Read, FileShare.Read, bufferSize: 1024 * 1024, FileOptions.Asynchronous | FileOptions.SequentialScan);
+        using var stream = new FileStream(file, FileMode.Open, FileAccess.Read, FileShare.Read, bufferSize: 1024 * 1024, FileOptions.Asynchronous | FileOptions.SequentialScan);
         var hash = await SHA256.HashDataAsync(stream, ct);
         return CryptographicOperations.FixedTimeEquals(hash, Convert.FromHexString(release.Sha256));
     }
