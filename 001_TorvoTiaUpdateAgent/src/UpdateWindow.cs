@@ -40,7 +40,7 @@ internal sealed class UpdateWindow : Form
         Icon = SystemIcons.Information;
         FormBorderStyle = FormBorderStyle.Sizable;
         var hero = new Panel { Dock = DockStyle.Top, Height = 104, BackColor = _navy };
-        _header.Text = "КлиК:CRM&ERP  ·  Обновления"; _header.ForeColor = Color.White;
+        _header.Text = "КлиК:CRM&&ERP  ·  Обновления"; _header.ForeColor = Color.White;
         _header.Font = new("Segoe UI Semibold", 17f); _header.AutoSize = true; _header.Location = new(22, 17);
         var subtitle = new Label { Text = "Безопасная установка только по вашему выбору", ForeColor = Color.FromArgb(172,213,230), AutoSize = true, Location = new(26, 66) };
         hero.Controls.Add(_header); hero.Controls.Add(subtitle); Controls.Add(hero);
@@ -65,7 +65,7 @@ internal sealed class UpdateWindow : Form
         // The list is added first so it lies at the back of the z-order and fills only the space
         // left after the status and description labels are docked.
         content.Controls.Add(_packages); content.Controls.Add(_description); content.Controls.Add(_status); Controls.Add(content);
-        content.BringToFront(); hero.BringToFront();
+        hero.BringToFront(); content.BringToFront();
         _tray.Icon = SystemIcons.Information; _tray.Visible = true; _tray.Text = "КлиК — обновления";
         _tray.DoubleClick += (_, __) => ShowFromTray();
         var trayMenu = new ContextMenuStrip();
