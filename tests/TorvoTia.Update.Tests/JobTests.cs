@@ -1,4 +1,3 @@
-using System.Diagnostics;
 using System.Text.Json;
 using Xunit;
 
@@ -28,13 +27,11 @@ public class JobTests
         Assert.False(File.Exists(other));
     }
 
-    static Sandbox FeedWithOneNewer(out string config, bool allowInstall = false)
+    static Sandbox FeedWithOneNewer(out string config)
     {
         var box = new Sandbox();
         box.Publish(Sandbox.Feed(box.Package("matrix", "2.1.0", 7), box.Package("admin", "1.0.0", 3), box.Package("clsbld", "9.0.0", 1)));
-        var cfg = box.Config(new() { Id = "matrix", Version = "2.0.0", Build = 9 }, new() { Id = "admin", Version = "1.0.0", Build = 3 });
-        cfg.AllowInteractiveInstall = allowInstall;
-        config = box.WriteConfig(cfg);
+        config = box.WriteConfig(box.Config(new() { Id = "matrix", Version = "2.0.0", Build = 9 }, new() { Id = "admin", Version = "1.0.0", Build = 3 }));
         return box;
     }
 
@@ -77,9 +74,7 @@ public class JobTests
     public async Task Service_writes_the_offer_on_its_first_poll()
     {
         using var box = FeedWithOneNewer(out var config);
-        var info = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true };
-        foreach (var arg in new[] { Path.Combine(AppContext.BaseDirectory, "TorvoTia.Update.dll"), "service", "--config", config }) info.ArgumentList.Add(arg);
-        using var service = Process.Start(info)!;
+        using var service = Sandbox.Start("TorvoTia.Update", "service", "--config", config);
         try
         {
             var offer = Path.Combine(box.State, "offer.json");

@@ -1,7 +1,6 @@
 using System.Diagnostics;
 using System.Security.Cryptography;
 using System.Text.Json;
-using TorvoTia.Update;
 
 namespace TorvoTia.Update.Tests;
 
@@ -51,15 +50,21 @@ public sealed class Sandbox : IDisposable
     /// <summary>Starts a built program ("TorvoTia.Update" or "Publisher") with the given standard input.</summary>
     public static (int Code, string Out, string Err) Run(string program, string input, params string[] args)
     {
-        var info = new ProcessStartInfo("dotnet") { RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true };
-        info.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, program + ".dll"));
-        foreach (var arg in args) info.ArgumentList.Add(arg);
-        using var process = Process.Start(info)!;
+        using var process = Start(program, args);
         process.StandardInput.Write(input); process.StandardInput.Close();
         var err = process.StandardError.ReadToEndAsync();
         var output = process.StandardOutput.ReadToEnd();
         process.WaitForExit();
         return (process.ExitCode, output, err.Result);
+    }
+
+    /// <summary>Starts a built program with its standard streams redirected.</summary>
+    public static Process Start(string program, params string[] args)
+    {
+        var info = new ProcessStartInfo("dotnet") { RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true };
+        info.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, program + ".dll"));
+        foreach (var arg in args) info.ArgumentList.Add(arg);
+        return Process.Start(info)!;
     }
 
     public void Dispose() { Key.Dispose(); Directory.Delete(Dir, true); }
