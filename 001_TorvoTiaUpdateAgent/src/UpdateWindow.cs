@@ -180,9 +180,9 @@ internal sealed class UpdateWindow : Form
         catch (Exception ex) { MessageBox.Show(ex.Message, "Невозможно проверить процессы КлиК", MessageBoxButtons.OK, MessageBoxIcon.Warning); return; }
         var names = string.Join(", ", group.Modules.Select(x => x.Id));
         // "No" is the default button because confirming closes client apps, possibly losing
-        // unsaved data.
-        if (MessageBox.Show($"Установить обновление для: {names}?\nОбновлятор ЗАВЕРШИТ все открытые приложения КлиК, в том числе принудительно. Несохранённые данные могут быть потеряны. Затем откроется Windows UAC. Продолжить?", "Подтверждение установки", MessageBoxButtons.YesNo, MessageBoxIcon.Question, MessageBoxDefaultButton.Button2) != DialogResult.Yes) return;
+        // unsaved data. The flag is set first so that no check starts while the dialog is open.
         _busy = true; UpdateButtons();
+        if (MessageBox.Show($"Установить обновление для: {names}?\nОбновлятор ЗАВЕРШИТ все открытые приложения КлиК, в том числе принудительно. Несохранённые данные могут быть потеряны. Затем откроется Windows UAC. Продолжить?", "Подтверждение установки", MessageBoxButtons.YesNo, MessageBoxIcon.Question, MessageBoxDefaultButton.Button2) != DialogResult.Yes) { _busy = false; UpdateButtons(); return; }
         try
         {
             using var engine = new UpdateEngine(_config);
