@@ -18,7 +18,7 @@ internal static class Program
         { MessageBox.Show("Требуется --config с существующим файлом настроек.", "TorvoTia Update", MessageBoxButtons.OK, MessageBoxIcon.Error); return; }
         try
         {
-            var cfg = JsonFiles.Load<TorvoTia.Update.UpdateConfig>(configPath);
+            var cfg = JsonFiles.Load<UpdateConfig>(configPath);
             Application.Run(new UpdateWindow(cfg));
         }
         catch (Exception ex) { MessageBox.Show(ex.Message, "TorvoTia Update", MessageBoxButtons.OK, MessageBoxIcon.Error); }

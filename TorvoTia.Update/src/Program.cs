@@ -59,8 +59,8 @@ internal class Program {
     static bool Confirm(string question) { Console.Write(question + " [y/N]: "); string? a = Console.ReadLine(); return a is "y" or "Y" or "yes" or "YES" or "да" or "Да"; }
 }
 sealed class PollService : BackgroundService {
-    readonly UpdateConfig cfg; readonly Microsoft.Extensions.Logging.ILogger<PollService> log;
-    public PollService(UpdateConfig config, Microsoft.Extensions.Logging.ILogger<PollService> logger) { cfg = config; log = logger; }
+    readonly UpdateConfig cfg; readonly ILogger<PollService> log;
+    public PollService(UpdateConfig config, ILogger<PollService> logger) { cfg = config; log = logger; }
     /// <summary>
     /// Checks once at start, then every CheckIntervalMinutes, which must be positive for
     /// PeriodicTimer. Failures are logged and written to last-error.json without stopping the loop.

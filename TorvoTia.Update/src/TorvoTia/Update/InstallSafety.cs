@@ -20,8 +20,8 @@ public static class InstallSafety {
         foreach (string name in KnownClientProcesses) {
             // A process whose state cannot be read is still reported, with a marker, instead of
             // being dropped.
-            try { foreach (Process process in Process.GetProcessesByName(name).AsEnumerable()) using (process) if (!process.HasExited) active.Add(name); }
-            catch (Exception ex) when (ex is System.ComponentModel.Win32Exception or InvalidOperationException) { active.Add(name + " (status unavailable)"); }
+            try { foreach (Process process in Process.GetProcessesByName(name)) using (process) if (!process.HasExited) active.Add(name); }
+            catch (Exception ex) when (ex is Win32Exception or InvalidOperationException) { active.Add(name + " (status unavailable)"); }
         }
         return active.Distinct(StringComparer.OrdinalIgnoreCase).ToArray();
     }

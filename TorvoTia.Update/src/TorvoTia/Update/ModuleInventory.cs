@@ -1,5 +1,5 @@
 namespace TorvoTia.Update;
-using System.Diagnostics; using System.Reflection;
+using System.Diagnostics;
 public static class ModuleInventory {
     /// <summary>
     /// Paths are relative to each install root. iclick is versioned from its DLL.

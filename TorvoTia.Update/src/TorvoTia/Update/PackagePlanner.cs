@@ -1,5 +1,3 @@
-using System.Security.Cryptography;
-
 namespace TorvoTia.Update;
 public sealed class PackageGroup {
     public required string Filename { get; init; }

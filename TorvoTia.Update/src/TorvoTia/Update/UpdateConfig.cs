@@ -1,5 +1,6 @@
 namespace TorvoTia.Update;
-using System.Text.Json.Serialization;
+using System.Text;
+using System.Text.Json;
 public sealed class UpdateConfig {
     public string Channel { get; set; } = "stable";
     public string ManifestLocation { get; set; } = "";
@@ -33,10 +34,10 @@ public sealed class UpdateResult { public required UpdateFeed Feed { get; init; 
 /// <summary>
 /// Web defaults plus case-insensitive names let the config and state files use any property casing.
 /// </summary>
-public static class JsonFiles { public static readonly System.Text.Json.JsonSerializerOptions Options = new(System.Text.Json.JsonSerializerDefaults.Web) { PropertyNameCaseInsensitive=true, WriteIndented=true };
+public static class JsonFiles { public static readonly JsonSerializerOptions Options = new(JsonSerializerDefaults.Web) { PropertyNameCaseInsensitive=true, WriteIndented=true };
  /// <summary>
  /// Load throws on a JSON null. WriteAtomic writes a uniquely named file next to the target and
  /// moves it over the target, so readers never see a partial file. The temporary file is deleted if
  /// the write fails.
  /// </summary>
- public static T Load<T>(string path) where T: class => System.Text.Json.JsonSerializer.Deserialize<T>(File.ReadAllText(path, System.Text.Encoding.UTF8), Options) ?? throw new InvalidDataException("Empty JSON: " + path); public static void WriteAtomic<T>(string path, T value) { Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(path))!); string temp = path + "." + Guid.NewGuid().ToString("N") + ".pending"; try { File.WriteAllText(temp, System.Text.Json.JsonSerializer.Serialize(value, Options), new System.Text.UTF8Encoding(false)); File.Move(temp, path, true); } finally { if (File.Exists(temp)) File.Delete(temp); } } }
+ public static T Load<T>(string path) where T: class => JsonSerializer.Deserialize<T>(File.ReadAllText(path, Encoding.UTF8), Options) ?? throw new InvalidDataException("Empty JSON: " + path); public static void WriteAtomic<T>(string path, T value) { Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(path))!); string temp = path + "." + Guid.NewGuid().ToString("N") + ".pending"; try { File.WriteAllText(temp, JsonSerializer.Serialize(value, Options), new UTF8Encoding(false)); File.Move(temp, path, true); } finally { if (File.Exists(temp)) File.Delete(temp); } } }

@@ -19,7 +19,7 @@ public sealed class UpdateEngine : IDisposable
     {
         _config = config;
         if (_config.Channel is not ("stable" or "candidate" or "internal")) throw new InvalidDataException("Unrecognized update channel");
-        if (string.IsNullOrWhiteSpace(_config.StateDirectory) || ((_config.ManifestLocations.Count == 0 && string.IsNullOrWhiteSpace(_config.ManifestLocation))) || string.IsNullOrWhiteSpace(_config.TrustedPublicKeyPemFile)) throw new InvalidDataException("Location, key and state directory are required");
+        if (string.IsNullOrWhiteSpace(_config.StateDirectory) || (_config.ManifestLocations.Count == 0 && string.IsNullOrWhiteSpace(_config.ManifestLocation)) || string.IsNullOrWhiteSpace(_config.TrustedPublicKeyPemFile)) throw new InvalidDataException("Location, key and state directory are required");
         if (_config.CheckIntervalMinutes is < 5 or > 1440) throw new InvalidDataException("Invalid check interval");
         // Redirects are not followed, so a 3xx reply fails EnsureSuccessStatusCode and a fetch
         // cannot leave the origin checked in PackageSource.
