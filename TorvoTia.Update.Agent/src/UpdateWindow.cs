@@ -26,7 +26,7 @@ internal sealed class UpdateWindow : Form
     private UpdateResult? _last;
     private readonly Dictionary<string, string> _downloaded = new(StringComparer.OrdinalIgnoreCase);
     private readonly CancellationTokenSource _shutdown = new();
-    private bool _busy, _closing, _quiet;
+    private bool _busy, _closing, _inTray;
     private readonly Color _navy = Color.FromArgb(16, 37, 62), _cyan = Color.FromArgb(18, 167, 207);
 
     public UpdateWindow(UpdateConfig config)
@@ -89,11 +89,11 @@ internal sealed class UpdateWindow : Form
 
     private void ShowFromTray()
     {
-        _quiet = false; Show(); WindowState = FormWindowState.Normal; Activate();
+        _inTray = false; Show(); WindowState = FormWindowState.Normal; Activate();
     }
     private void HideToTray()
     {
-        _quiet = true; Hide(); _tray.BalloonTipTitle = "КлиК — обновления";
+        _inTray = true; Hide(); _tray.BalloonTipTitle = "КлиК — обновления";
         _tray.BalloonTipText = "Обновления можно проверить через значок в системном трее."; _tray.ShowBalloonTip(2500);
     }
     private void UpdateButtons()
@@ -124,7 +124,7 @@ internal sealed class UpdateWindow : Form
             _status.Text = groups.Count == 0 ? "Новых обновлений для установленных модулей нет" : $"Доступно пакетов обновления: {groups.Count}";
             _description.Text = $"Канал {result.Feed.Channel}  ·  Манифест действителен до {result.Feed.ExpiresUtc.ToLocalTime():g}  ·  {result.Available.Count} модулей";
             // A balloon is shown only for timer-driven checks while the window is hidden.
-            if (groups.Count > 0 && silent && _quiet)
+            if (groups.Count > 0 && silent && _inTray)
             {
                 _tray.BalloonTipTitle = "Обновление КлиК доступно"; _tray.BalloonTipText = "Откройте агент, чтобы просмотреть и установить обновление.";
                 _tray.ShowBalloonTip(4500);

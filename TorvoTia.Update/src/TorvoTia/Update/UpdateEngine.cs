@@ -40,14 +40,14 @@ public sealed class UpdateEngine : IDisposable
         return Path.GetFullPath(source);
     }
 
-    private static void CheckPackagePath(string name)
+    private static void CheckPackageFilename(string name)
     {
         if (string.IsNullOrWhiteSpace(name) || name.Length > 200 || name.Contains('/') || name.Contains('\\') || name.Contains(':') || name.Contains("..", StringComparison.Ordinal) || name.IndexOfAny(Path.GetInvalidFileNameChars()) >= 0 || !name.EndsWith(".msi", StringComparison.OrdinalIgnoreCase)) throw new InvalidDataException("Package must be a simple MSI filename");
     }
 
     private string PackageSource(string filename)
     {
-        CheckPackagePath(filename);
+        CheckPackageFilename(filename);
         if (IsHttps(_activeManifest))
         {
             var baseUri = new Uri(_activeManifest);
@@ -132,7 +132,7 @@ public sealed class UpdateEngine : IDisposable
             // An id is 2 to 40 characters and unique within the feed. Size is 1 KiB to 4 GiB, and
             // the hash is 64 hex digits.
             if (!Regex.IsMatch(release.Id, "^[a-z][a-z0-9_-]{1,39}$") || !seen.Add(release.Id) || release.Build < 1 || !Version.TryParse(release.Version, out _) || release.Size is < 1024 or > 4294967296L || release.Sha256.Length != 64 || !release.Sha256.All(Uri.IsHexDigit)) throw new InvalidDataException("Invalid module release metadata");
-            CheckPackagePath(release.Package);
+            CheckPackageFilename(release.Package);
         }
 
         var current = ModuleInventory.Resolve(_config).ToDictionary(m => m.Id, StringComparer.Ordinal);
